@@ -50,10 +50,6 @@ namespace acfun.Tests
     {
         readonly CommentIPlugin plugin = new IBilibili();
 
-        public PluginTests(AcfunStandIn standIn)
-        {
-        }
-
         async Task<string[]> ChatsAsync(string MovieId)
         {
             var packet = new XmlDocument();
