@@ -363,7 +363,7 @@ namespace acfun
                     }
                     if (parm[1] != "16777215")
                     {
-                        string cc = "#" + Convert.ToString(int.Parse(parm[1]), 16);
+                        string cc = "#" + int.Parse(parm[1]).ToString("x6");
                         option += cc;
                     }
                     chat.SetAttribute("mail", option);

@@ -25,6 +25,7 @@ namespace acfun.Tests
             Write("comments/c1.json", "[{\"c\":\"1.5,16777215,1,25,u1,1400000100123\",\"m\":\"plain\"},"
                 + "{\"c\":\"3,16711680,5,18,u2,1400000200\",\"m\":\"red small top\"},"
                 + "{\"c\":\"4.25,16777215,4,37,u3,1400000300\",\"m\":\"big bottom\"},"
+                + "{\"c\":\"4.5,255,1,25,u7,1400000350\",\"m\":\"blue\"},"
                 + "{\"c\":\"5,16777215,1,25,u4,1400000400\",\"m\":\"{\\\"a\\\":1}\"}]");
             Write("videos/2.json", "{\"name\":\"Raw\",\"commentId\":\"c2\"}");
             Write("comments/c2.json", "[{\"c\":\"x,16777215,1,25,u5,1400000500\",\"m\":\"no time\"},"
@@ -67,6 +68,7 @@ namespace acfun.Tests
                 "150 u1 1400000100 |plain",
                 "300 u2 1400000200 ue small #ff0000|red small top",
                 "425 u3 1400000300 shita big |big bottom",
+                "450 u7 1400000350 #0000ff|blue",
             }, await ChatsAsync("1"));
         }
 
