@@ -32,7 +32,7 @@ namespace acfun
         /// <returns></returns>
         public static string GetMovieURL(string MovieId)
         {
-            return "http://www.acfun.tv/v/ac" + MovieId;
+            return MovieURL + MovieId;
         }
 
         /// <summary>
@@ -232,7 +232,7 @@ namespace acfun
             web.Timeout = (int)TimeOut;
             web.ReadWriteTimeout = web.Timeout * 2;
 
-            web.UserAgent = "Mozilla/5.0 (compatible; MSIE 10.0; Windows NT 6.1; WOW64; Trident/6.0)";
+            web.UserAgent = UserAgent;
             web.Method = "GET";
 
             return await GetResponseBodyAsync(web, false);
@@ -246,7 +246,7 @@ namespace acfun
             web.Timeout = (int)TimeOut;
             web.ReadWriteTimeout = web.Timeout*2;
 
-            web.UserAgent = "Mozilla/5.0 (compatible; MSIE 10.0; Windows NT 6.1; WOW64; Trident/6.0)";
+            web.UserAgent = UserAgent;
 
             if (cc == null) cc = new CookieContainer();
             
