@@ -95,7 +95,6 @@ namespace acfun
         /// <param name="TimeOut">TimeOut Milli Second</param>
         public static async Task<string> GetCommentAsync(string MovieId, CookieContainer cc, double TimeOut)
         {
-            string ret = "";
             string htmlstring = await GetMovieJsonAsync(MovieId, cc, TimeOut);
 
             Match m = Regex.Match(htmlstring, @"commentId"":""[^""]+");
@@ -110,8 +109,7 @@ namespace acfun
             }
 
             string cmints = await GetHtmlAsync(CommentURL + cId + ".json", cc, TimeOut);
-            ret = ReplaceComment(ExcludeInvalidChar(cmints));
-            return ret;
+            return ReplaceComment(ExcludeInvalidChar(cmints));
 
         }
 
@@ -363,8 +361,7 @@ namespace acfun
                     }
                     if (parm[1] != "16777215")
                     {
-                        string cc = "#" + int.Parse(parm[1]).ToString("x6");
-                        option += cc;
+                        option += "#" + int.Parse(parm[1]).ToString("x6");
                     }
                     chat.SetAttribute("mail", option);
 
@@ -437,11 +434,10 @@ namespace acfun
 
             for (int p = 0; p < str.Length; p++)
             {
-                string s = str.Substring(p, 1);
-                char c = s[0];
+                char c = str[p];
                 if ((c > 0x1f && c != 0x7f) || c == '\n')
                 {
-                    sb.Append(s);
+                    sb.Append(c);
                 }
             }
             if (sb.Length > 0)
