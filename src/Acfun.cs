@@ -95,9 +95,9 @@ namespace acfun
         /// <param name="TimeOut">TimeOut Milli Second</param>
         public static async Task<string> GetCommentAsync(string MovieId, CookieContainer cc, double TimeOut)
         {
-            string htmlstring = await GetMovieJsonAsync(MovieId, cc, TimeOut);
+            string movieJson = await GetMovieJsonAsync(MovieId, cc, TimeOut);
 
-            Match m = Regex.Match(htmlstring, @"commentId"":""[^""]+");
+            Match m = Regex.Match(movieJson, @"commentId"":""[^""]+");
             string cId = "";
             if (m.Success)
             {
@@ -108,8 +108,8 @@ namespace acfun
                 return "";
             }
 
-            string cmints = await GetHtmlAsync(CommentURL + cId + ".json", cc, TimeOut);
-            return ReplaceComment(ExcludeInvalidChar(cmints));
+            string commentJson = await GetHtmlAsync(CommentURL + cId + ".json", cc, TimeOut);
+            return ReplaceComment(ExcludeInvalidChar(commentJson));
 
         }
 
@@ -125,11 +125,11 @@ namespace acfun
             DataContractJsonSerializer s = new DataContractJsonSerializer(typeof(MovieInfo));
             byte[] data = Encoding.UTF8.GetBytes(acjs);
             var ms = new MemoryStream(data);
-            var i = (MovieInfo)s.ReadObject(ms);
-            return ConvertXmlDocument(i);
+            var info = (MovieInfo)s.ReadObject(ms);
+            return ConvertXmlDocument(info);
         }
 
-        static XmlDocument ConvertXmlDocument(MovieInfo i)
+        static XmlDocument ConvertXmlDocument(MovieInfo info)
         {
             XmlDocument xd = new XmlDocument();
             XmlElement root = xd.CreateElement("movie");
@@ -143,18 +143,18 @@ namespace acfun
                 XmlElement adddate = xd.CreateElement("add_date");
                 XmlElement username = xd.CreateElement("user_nickname");
                 XmlElement userpage = xd.CreateElement("user_page");
-                previewurl.InnerText = i.previewurl;
-                name.InnerText = i.name;
-                desc.InnerText = i.desc;
-                viewer.InnerText = i.viewernum.ToString();
+                previewurl.InnerText = info.previewurl;
+                name.InnerText = info.name;
+                desc.InnerText = info.desc;
+                viewer.InnerText = info.viewernum.ToString();
 
-                string utimes = i.createtime.ToString();
+                string utimes = info.createtime.ToString();
                 if (utimes.Length > 10) utimes = utimes.Substring(0, 10);
                 adddate.InnerText = FromUnixTime(long.Parse(utimes)).ToString();
                 try
                 {
-                    username.InnerText = i.creator.name;
-                    userpage.InnerText = UserURL(i.creator.id.ToString());
+                    username.InnerText = info.creator.name;
+                    userpage.InnerText = UserURL(info.creator.id.ToString());
                 }
                 catch { }
 
@@ -165,7 +165,7 @@ namespace acfun
                 root.AppendChild(adddate);
                 root.AppendChild(username);
                 root.AppendChild(userpage);
-                foreach (string tg in i.tags)
+                foreach (string tg in info.tags)
                 {
                     XmlElement tag = xd.CreateElement("tag");
                     tag.InnerText = tg;
@@ -326,10 +326,10 @@ namespace acfun
                     XmlElement chat = xd.CreateElement("chat");
 
                     string[] parm = ac.c.Split(',');
-                    double tk;
-                    if (!double.TryParse(parm[0], out tk)) continue;
+                    double seconds;
+                    if (!double.TryParse(parm[0], out seconds)) continue;
 
-                    int vp = (int)(tk * 100);
+                    int vp = (int)(seconds * 100);
                     chat.SetAttribute("vpos", vp.ToString());
                     chat.SetAttribute("user_id", parm[4]);
                     string datestr = parm[5];
